@@ -10,6 +10,7 @@ using HarmonyLib;
 using Library.Localization;
 using TMPro;
 using UnityEngine;
+using UnityEngine.TextCore;
 using UnityEngine.TextCore.LowLevel;
 using UnityEngine.UI;
 using UI.UiTextUtils;
@@ -71,7 +72,7 @@ namespace CombolandsJapanese
             {
                 var harmony = new Harmony("com.antigravity.combolands.jp");
                 // This patches only the attributed methods declared in this class.
-                harmony.PatchAll(typeof(CombolandsJapanesePlugin));
+                harmony.CreateClassProcessor(typeof(CombolandsJapanesePlugin)).Patch();
                 Log.LogInfo("Harmony patches applied successfully!");
             }
             catch (Exception ex)
