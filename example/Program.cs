@@ -75,6 +75,6 @@ namespace CombolandsJapanese.Example
                 : $"{font.name} fallback: {fallback.name}, scale {fallback.faceInfo.scale}, line height {fallback.faceInfo.lineHeight}");
         }
 
-        private static string Show(string s) => s == null ? "(null)" : $"\"{s.Replace("\n", "\\n")}\"";
+        private static string Show(string s) => $"\"{s.Replace("\n", "\\n")}\"";
     }
 }
