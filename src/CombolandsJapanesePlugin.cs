@@ -332,12 +332,12 @@ namespace CombolandsJapanese
             if (EnToJa.TryGetValue(rawStr, out jaVal) || EnToJa.TryGetValue(rawStr.Trim(), out jaVal))
             {
                 rawStr = jaVal;
+                
+                // Only translated text is split into chunks; untranslated English keeps its words.
+                // Only characters from the punctuation and small-kana lists stay glued to the
+                // character before them.
+                rawStr = TokenizeJaForFlowText(rawStr);
             }
-            
-            // This runs even when no translation matched, so every processed string is re-split
-            // into chunks. Only characters from the punctuation and small-kana lists stay glued to
-            // the character before them.
-            rawStr = TokenizeJaForFlowText(rawStr);
         }
         
         [HarmonyPatch(typeof(FlowTextBlock), "AppendString")]

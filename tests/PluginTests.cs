@@ -114,7 +114,7 @@ namespace CombolandsJapanese.Tests
         public void StringProcessor_GetProcessedString_TranslatesThenTokenizes()
         {
             Assert.Equal("攻撃 力を 上げ る。", StringProcessor.GetProcessedString("Raise attack."));
-            Assert.Equal("No t he re", StringProcessor.GetProcessedString("Not here"));
+            Assert.Equal("Not here", StringProcessor.GetProcessedString("Not here"));
         }
 
         [Fact]
