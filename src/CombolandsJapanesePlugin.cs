@@ -60,8 +60,7 @@ namespace CombolandsJapanese
             // Reflect FlowTextBlock _itemSpacing
             try
             {
-                var flowType = typeof(FlowTextBlock);
-                flowItemSpacingField = flowType.GetField("_itemSpacing", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                flowItemSpacingField = typeof(FlowTextBlock).GetField("_itemSpacing", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
             }
             catch (Exception ex)
             {
@@ -277,7 +276,7 @@ namespace CombolandsJapanese
             }
             
             // End token joining with spaces to keep words separated in FlowTextBlock wrapping
-            return string.Join(" ", tokens.ToArray());
+            return string.Join(" ", tokens);
         }
         
         // =========================
